@@ -883,6 +883,93 @@ namespace NortaRo
 			public string TemplateLCID;
 		}
 
+		public void ProcessRequest(HttpContext context)
+		{
+			HttpRequest Request = context.Request;
+			HttpResponse Response = context.Response;
+
+			try
+			{
+				mapPath = context.Server.MapPath("~");
+
+				Dictionary<string, string> qParms = null;
+				string rawUrl = Request.RawUrl;
+				parseQuerystring(rawUrl.Contains("?") ? rawUrl.Substring(rawUrl.IndexOf('?') + 1) : string.Empty, ref qParms);
+
+				string body = string.Empty;
+				if (Request.HttpMethod == "POST")
+				{
+					using (StreamReader sr = new StreamReader(Request.InputStream))
+						body = sr.ReadToEnd();
+					parseQuerystring(body, ref qParms);
+				}
+
+				string orgName = ConfigHelper.Get("OrgName");
+				IOrganizationService svc = RalvovelServices.GetIOrganizationService(orgName);
+				string encorg = getCachedEncorg(orgName);
+				string localizationsPath = Path.Combine(mapPath, "localizations");
+				string trackUrl = Request.Url.GetLeftPart(UriPartial.Path);
+				string lang = "1033";
+				string redir = defaultImage;
+				string reply = string.Empty;
+				string page = null;
+				Entity emd = new Entity("email");
+				emd.Id = new Guid(qParms["e"]);
+
+				// a request from inside CRM, e.g. a preview, records no click
+				bool incrm = Request.UrlReferrer != null && Request.UrlReferrer.Host == new Uri(serverUrl).Host;
+
+				if (qParms.ContainsKey("pu"))
+				{
+					bool unsubscribe = false;
+					updateProfile(qParms, ref reply, lang, svc, encorg, localizationsPath, trackUrl, ref unsubscribe);
+					if (unsubscribe && !qParms.ContainsKey("un")) qParms.Add("un", "1");
+					page = reply;
+				}
+				else if (qParms.ContainsKey("p"))
+				{
+					makeProfileForm(qParms, ref reply, false, "pu", lang, svc, encorg, localizationsPath, trackUrl);
+					page = reply;
+				}
+				else if (qParms.ContainsKey("ml"))
+				{
+					Dictionary<string, string> qAction = null;
+					string[] pairs = body.Split(new char[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
+					for (int i = 0; i < pairs.Length; i++)
+						updateSubs(qParms, ref qAction, ref reply, i == pairs.Length - 1, pairs[i], lang, svc, encorg, localizationsPath, trackUrl);
+					page = reply;
+				}
+				else if (qParms.ContainsKey("m"))
+				{
+					makeSubsForm(qParms, ref reply, false, "ml", lang, svc, encorg, localizationsPath, trackUrl);
+					page = reply;
+				}
+				else if (!qParms.ContainsKey("l"))
+				{
+					updateLastRead(ref emd, svc);
+				}
+
+				makeEClick(qParms, incrm, emd, ref redir, svc);
+
+				if (page == null)
+				{
+					Response.Redirect(redir, false);
+					return;
+				}
+
+				Dictionary<string, string> cfg = RalvovelServices.GetConfig(svc, qParms["o"]);
+				if (cfg.ContainsKey("gaaccount") && cfg.ContainsKey("gapixel"))
+					page += String.Format("<img src=\"{0}\" width=\"1\" height=\"1\" alt=\"\" />", GoogleAnalyticsGetImageUrl(Request, cfg["gaaccount"], cfg["gapixel"]));
+
+				Response.ContentType = "text/html";
+				Response.Write(page);
+			}
+			catch (Exception)
+			{
+				Response.Redirect(errorRedirect, false);
+			}
+		}
+
 		public bool IsReusable
 		{
 			get
