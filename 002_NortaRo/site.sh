@@ -21,7 +21,7 @@ start)
     done
     ;;
 stop)
-    nginx -p "$here/" -c nginx.conf -e "$run/error.log" -s stop || true
+    nginx -p "$here/" -c nginx.conf -e "$run/error.log" -s stop 2>/dev/null || true
     kill "$(cat "$run/fastcgi.pid")" 2>/dev/null || true
     ;;
 *)

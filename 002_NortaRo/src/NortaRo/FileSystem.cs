@@ -325,9 +325,9 @@ namespace NortaRo
 			{
 				if (_blob.Parent != null)
 				{
-					// The parent path is found by removing "name/" from this folder's path. For
-					// example, /media/a/b/ with name b gives /media/a/.
-					return new WindowsFolderStorage (_blob.Parent, _rootPath.Replace (_blob.Name+"/", ""));
+					// The parent path is found by removing "name/" from the end of this folder's
+					// path. For example, /media/a/b/ with name b gives /media/a/.
+					return new WindowsFolderStorage (_blob.Parent, _rootPath.Substring (0, _rootPath.Length - _blob.Name.Length - 1));
 				}
 				throw new ArgumentException("Directory " + _blob.FullName + " does not have a parent directory");
 			}
