@@ -22,7 +22,10 @@ start)
     ;;
 stop)
     nginx -p "$here/" -c nginx.conf -e "$run/error.log" -s stop 2>/dev/null || true
-    kill "$(cat "$run/fastcgi.pid")" 2>/dev/null || true
+    if [ -f "$run/fastcgi.pid" ]; then
+        kill "$(cat "$run/fastcgi.pid")" 2>/dev/null || true
+        rm -f "$run/fastcgi.pid"
+    fi
     ;;
 *)
     echo "usage: $0 start|stop" >&2
