@@ -96,6 +96,12 @@ namespace Microsoft.Crm.Tools.Email.Providers
 
         public OrganizationResponse Execute(OrganizationRequest request)
         {
+            if (request.RequestName == "Update")
+            {
+                Update((Entity)request["Target"]);
+                return new UpdateResponse();
+            }
+
             List<Entity> records = Load();
             OrganizationResponse response;
             switch (request.RequestName)
@@ -136,9 +142,6 @@ namespace Microsoft.Crm.Tools.Email.Providers
                         Save(records);
                     }
                     return new AddMemberListResponse();
-                case "Update":
-                    Update((Entity)request["Target"]);
-                    return new UpdateResponse();
                 case "RetrieveAttribute":
                     string entityName = (string)request["EntityLogicalName"];
                     string attributeName = (string)request["LogicalName"];

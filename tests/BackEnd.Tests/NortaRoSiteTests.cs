@@ -76,6 +76,11 @@ namespace BackEnd.Tests
             return response.Content.ReadAsStringAsync().Result;
         }
 
+        private static string ViewState(string page)
+        {
+            return Regex.Match(page, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
+        }
+
         private Entity LastClick()
         {
             return Records("ralvovel_emailclick").Last();
@@ -88,7 +93,7 @@ namespace BackEnd.Tests
             Assert.Contains("id=\"formPanel\" class=\"show\"", page);
             Assert.Contains("id=\"thanksPanel\" class=\"hide\"", page);
 
-            string viewState = Regex.Match(page, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
+            string viewState = ViewState(page);
             string[] fields = { "email", "firstname", "lastname", "phone", "title", "company", "address1", "address2", "city", "state", "zip", "comment" };
             page = Post("ContactusPage.aspx", "__VIEWSTATE=" + WebUtility.UrlEncode(viewState) + "&"
                 + string.Join("&", fields.Select(f => f + "=" + WebUtility.UrlEncode(f + " of Jo"))));
@@ -110,7 +115,7 @@ namespace BackEnd.Tests
         public void ContactUsWritesTheErrorWhenCrmFails()
         {
             string page = Get("ContactusPage.aspx").Content.ReadAsStringAsync().Result;
-            string viewState = Regex.Match(page, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
+            string viewState = ViewState(page);
             string records = Path.Combine(Environment.GetEnvironmentVariable("CRM_DATA"), "Contoso.xml");
             string saved = File.ReadAllText(records);
             File.WriteAllText(records, "<records>");
