@@ -439,41 +439,47 @@ namespace ValvaRo
             Cursor.Current = Cursors.WaitCursor;
             Application.DoEvents();
 
-            xConfig.Load(ConfigurationFilePath);
-
-            foreach (Microsoft.Crm.Tools.Email.Management.Deployment deployment in config.Deployments)
+            // A failing load or CRM call still unlocks the tabs.
+            try
             {
-                CrmServiceClient CrmSvc = Microsoft.Crm.Tools.Email.Management.Deployment.GetCrmService(deployment);
+                xConfig.Load(ConfigurationFilePath);
 
-                // WhoAmI returns the organization of the connected user. That ID is then used to
-                // look up the display name.
-                Guid organizationId = ((Guid)CrmSvc.Execute(new OrganizationRequest("WhoAmI")).Results["OrganizationId"]);
-
-                // Index 0 throws if no organization record is returned.
-                Entity org = CrmSvc.RetrieveMultiple(new QueryByAttribute()
+                foreach (Microsoft.Crm.Tools.Email.Management.Deployment deployment in config.Deployments)
                 {
-                    EntityName = "organization",
-                    Attributes =
-                    {
-                        "organizationid"
-                    },
-                    ColumnSet = new ColumnSet("name"),
-                    Values =
-                    {
-                        organizationId
-                    }
-                })[0];
+                    CrmServiceClient CrmSvc = Microsoft.Crm.Tools.Email.Management.Deployment.GetCrmService(deployment);
 
-                ItemOrganization itemOrg = new ItemOrganization(
-                    ((object)org["name"]).ToString(),
-                    organizationId,
-                    deployment.Id);
+                    // WhoAmI returns the organization of the connected user. That ID is then used to
+                    // look up the display name.
+                    Guid organizationId = ((Guid)CrmSvc.Execute(new OrganizationRequest("WhoAmI")).Results["OrganizationId"]);
 
-                cboOrganization.Items.Add(itemOrg);
+                    // Index 0 throws if no organization record is returned.
+                    Entity org = CrmSvc.RetrieveMultiple(new QueryByAttribute()
+                    {
+                        EntityName = "organization",
+                        Attributes =
+                        {
+                            "organizationid"
+                        },
+                        ColumnSet = new ColumnSet("name"),
+                        Values =
+                        {
+                            organizationId
+                        }
+                    })[0];
+
+                    ItemOrganization itemOrg = new ItemOrganization(
+                        ((object)org["name"]).ToString(),
+                        organizationId,
+                        deployment.Id);
+
+                    cboOrganization.Items.Add(itemOrg);
+                }
             }
-
-            this.tbDirection.Enabled = true;
-            Cursor.Current = Cursors.Default;
+            finally
+            {
+                this.tbDirection.Enabled = true;
+                Cursor.Current = Cursors.Default;
+            }
         }
 
         private static readonly string xpathRalvovelSenderProvider = String.Format(@"//ProviderConfiguration[@deploymentId='{0}' and ProviderClass='{1}']", "{0}", cRalvovelSenderClassName);
@@ -523,8 +529,10 @@ namespace ValvaRo
         private void cboOrganization_SelectedIndexChanged(object sender, EventArgs e)
         {
             // The list is a DropDownList filled only with ItemOrganization items, so the cast
-            // holds whenever an item is selected.
+            // holds whenever an item is selected. While the list is cleared none is.
             ItemOrganization itemOrg = (ItemOrganization)cboOrganization.SelectedItem;
+            if (itemOrg == null)
+                return;
 
             txtOrgId.Text = itemOrg.OrganizationId.ToString();
             txtLicense.Text = TryGetLicense(itemOrg.DeploymentId);

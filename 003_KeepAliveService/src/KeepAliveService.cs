@@ -294,9 +294,17 @@ namespace KeepAliveService
                         // The list is rebuilt whenever the queue runs empty, so views are queried
                         // again after every full pass. serviceConfig is built once per Run, so
                         // appSettings changes need a restart. With no URLs configured this reload
-                        // repeats every second.
-                        this.ReadServerAndUrlConfiguration(serviceConfig.Config);
-                        this.CreateUrlList();
+                        // repeats every second. A failing view query is logged and the URLs queued
+                        // before it are still requested.
+                        try
+                        {
+                            this.ReadServerAndUrlConfiguration(serviceConfig.Config);
+                            this.CreateUrlList();
+                        }
+                        catch (Exception x)
+                        {
+                            this.Log.Add(EventLogEntryType.Error, x);
+                        }
                         if (localLogUrls)
                         {
                             this.Log.Add(EventLogEntryType.Information,
@@ -512,6 +520,12 @@ namespace KeepAliveService
                 {
                     // Plain URLs are requested once per pass, unchanged.
                     this.UrlsToPing.Add(currentUrl);
+                    continue;
+                }
+
+                //without the router configuration there is no server to look for views on
+                if (this.config == null)
+                {
                     continue;
                 }
 

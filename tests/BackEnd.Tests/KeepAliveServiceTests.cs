@@ -147,6 +147,30 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void WithAFailingCrmOrWithoutTheRouterFileThePlainUrlIsStillRequested()
+        {
+            string records = Path.Combine(Environment.GetEnvironmentVariable("CRM_DATA"), "Contoso.xml");
+            File.WriteAllText(records, "<records>");
+            Start("<add key=\"timeout\" value=\"1\" /><add key=\"views\" value=\"LookupView\" />");
+            Assert.Equal(new[] { "/plain", "/plain" }, WaitForRequests(2).Take(2));
+            lock (log.Entries)
+                Assert.Contains(log.Entries, entry => entry.StartsWith("Error"));
+
+            service.Stop();
+            for (int i = 0; i < 30 && Running(); i++)
+                Thread.Sleep(100);
+            lock (log.Entries)
+                log.Entries.Clear();
+            File.Copy(Path.Combine(Sample.Folder, "Contoso.xml"), records, true);
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Microsoft.Crm.Tools.EmailAgent.Configuration.bin"));
+            int before = Requests().Length;
+            Start("<add key=\"timeout\" value=\"1\" /><add key=\"views\" value=\"LookupView\" />");
+            Assert.Equal(new[] { "/plain", "/plain" }, WaitForRequests(before + 2).Skip(before).Take(2));
+            lock (log.Entries)
+                Assert.StartsWith("Error: Couldn't find: ", Assert.Single(log.Entries, entry => entry.StartsWith("Error")));
+        }
+
+        [Fact]
         public void MissingSettingsGiveWarningsAndTheDefaults()
         {
             Start(string.Empty);

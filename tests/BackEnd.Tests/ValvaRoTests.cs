@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -136,6 +137,16 @@ namespace BackEnd.Tests
 
             organizations.SelectedIndex = 1;
             Assert.Equal(string.Empty, license.Text);
+        }
+
+        [Fact]
+        public void LicenseTabStaysUsableWhenAServerFails()
+        {
+            // the disabled deployment's server is asked only for the License tab
+            TabControl tabs = Control<TabControl>("tbDirection");
+            File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("CRM_DATA"), "Retired.xml"), "<records>");
+            Assert.Throws<XmlException>(() => tabs.SelectedTab = Control<TabPage>("tbLicense"));
+            Assert.True(tabs.Enabled);
         }
 
         [Fact]
