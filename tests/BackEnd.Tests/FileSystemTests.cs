@@ -69,13 +69,27 @@ namespace BackEnd.Tests
 
             storage.RenameFile("docs/a.txt", "docs/b.txt");
             Assert.False(storage.FileExists("docs/a.txt"));
-            Assert.Equal("hello", new StreamReader(storage.GetFile("docs/b.txt").OpenRead()).ReadToEnd());
+            using (StreamReader reader = new StreamReader(storage.GetFile("docs/b.txt").OpenRead()))
+                Assert.Equal("hello", reader.ReadToEnd());
+            storage.GetFile("docs/b.txt").UploadFromStream(new MemoryStream(Encoding.UTF8.GetBytes("hi")));
+            using (StreamReader reader = new StreamReader(storage.GetFile("docs/b.txt").OpenRead()))
+                Assert.Equal("hi", reader.ReadToEnd());
 
             storage.RenameFolder("docs", "papers");
             Assert.False(storage.DirectoryExists("docs"));
             storage.DeleteFile("papers/b.txt");
             storage.DeleteFolder("papers");
             Assert.Empty(storage.ListFolders(string.Empty));
+            });
+        }
+
+        [Fact]
+        public void PathsLeadingOutOfTheContainerAreRefused()
+        {
+            Host.Value.Run((storage, container) =>
+            {
+            Assert.Throws<ArgumentException>(() => storage.FileExists("../Web.config"));
+            Assert.Throws<ArgumentException>(() => storage.FileExists(HttpRuntime.AppDomainAppPath + "Web.config"));
             });
         }
 

@@ -151,6 +151,21 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void OpenOfAnEmailRegardingNoRecordIsRecorded()
+        {
+            Guid email = crm.Create(new Entity("email") { ["subject"] = "Welcome", ["ownerid"] = new EntityReference("systemuser", new Guid("c0a7050e-0000-4000-8000-0000000000a1")) });
+            crm.Create(new Entity("activityparty") { ["activityid"] = new EntityReference("email", email), ["partyid"] = new EntityReference("contact", new Guid(Recipient)), ["participationtypemask"] = new OptionSetValue(2) });
+
+            HttpResponseMessage response = Get(Link.Replace(Email, email.ToString()));
+
+            Assert.Equal(new Uri("http://127.0.0.1:8090/images/pixel.gif"), response.Headers.Location);
+            Entity click = LastClick();
+            Assert.Equal(email, ((EntityReference)click["ralvovel_emailid"]).Id);
+            Assert.Equal(new Guid(Recipient), ((EntityReference)click["ralvovel_contactid"]).Id);
+            Assert.False(click.Contains("ralvovel_campaignactivityid"));
+        }
+
+        [Fact]
         public void LinkClickRedirectsToTheCampaignsUrlAndRecordsTheClientType()
         {
             object reads = crm.Retrieve("email", new Guid(Email), new ColumnSet("ralvovel_readcount"))["ralvovel_readcount"];

@@ -39,7 +39,9 @@ namespace NortaRo
 
 		private static void EnsurePathIsRelative(string path)
 		{
-			if (path.StartsWith("/") || path.StartsWith("http://") || path.StartsWith("https://"))
+			// Decoded first, so an escaped rooted path or parent segment is refused as well.
+			path = UrlDecodeFully(path);
+			if (path.StartsWith("/") || path.StartsWith("http://") || path.StartsWith("https://") || Path.IsPathRooted(path) || path.Split('/', '\\').Contains(".."))
 			{
 				throw new ArgumentException("Path must be relative");
 			}
@@ -81,6 +83,7 @@ namespace NortaRo
 
 		public IStorageFile GetFile (string path)
 		{
+			EnsurePathIsRelative(path);
 			var fullPath = Path.Combine(_absoluteRoot, _root, path);
 			var blob = new System.IO.FileInfo(fullPath);
 			// Builds the site-relative path by cutting the absolute root off the resolved name and
@@ -94,6 +97,7 @@ namespace NortaRo
 
 		public IStorageFolder GetDirectory (string path)
 		{
+			EnsurePathIsRelative(path);
 			var fullPath = Path.Combine(_absoluteRoot, _root, path);
 			var blob = new System.IO.DirectoryInfo(fullPath);
 			// Folder paths always end in a slash and file paths never do. GetParent depends on
@@ -105,6 +109,7 @@ namespace NortaRo
 
 		public bool FileExists (string path)
 		{
+			EnsurePathIsRelative(path);
 			var fullPath = Path.Combine(_absoluteRoot, _root, path);
 
 			return File.Exists(fullPath);
@@ -112,6 +117,7 @@ namespace NortaRo
 
 		public bool DirectoryExists (string path)
 		{
+			EnsurePathIsRelative(path);
 			var fullPath = Path.Combine(_absoluteRoot, _root, path);
 
 			return Directory.Exists(fullPath);
@@ -119,6 +125,7 @@ namespace NortaRo
 
 		public IEnumerable<IStorageFile> ListFiles (string path)
 		{
+			EnsurePathIsRelative(path);
 			var searchPath = Path.Combine(_absoluteRoot, _root, path);
 			// Lists only direct children, and does so lazily. A missing folder throws on the first
 			// enumeration, not when this method is called.
@@ -131,6 +138,7 @@ namespace NortaRo
 
 		public IEnumerable<IStorageFolder> ListFolders (string path)
 		{
+			EnsurePathIsRelative(path);
 			var searchPath = Path.Combine(_absoluteRoot, _root, path);
 			foreach (var folder in new DirectoryInfo (searchPath).GetDirectories ())
 			{
@@ -144,7 +152,7 @@ namespace NortaRo
 			try
 			{
 				// Returns false both when the folder already exists and when creation throws.
-				// CreateFolder ignores the result.
+				// CreateFolder throws when the folder is not there afterwards.
 				if (!DirectoryExists(path))
 				{
 					Directory.CreateDirectory(Path.Combine(_absoluteRoot, _root, path));
@@ -160,17 +168,23 @@ namespace NortaRo
 
 		public void CreateFolder (string path)
 		{
-			TryCreateFolder(path);
+			if (!TryCreateFolder(path) && !DirectoryExists(path))
+			{
+				throw new IOException("Folder " + path + " could not be created");
+			}
 		}
 
 		public void DeleteFolder (string path)
 		{
+			EnsurePathIsRelative(path);
 			// Without the recursive flag, deleting a folder that is not empty throws.
 			Directory.Delete(Path.Combine(_absoluteRoot, _root, path));
 		}
 
 		public void RenameFolder(string path, string newPath)
 		{
+			EnsurePathIsRelative(path);
+			EnsurePathIsRelative(newPath);
 			string oldPath = Path.Combine(_absoluteRoot, _root, path);
 			string newAbsolutePath = Path.GetFullPath(Path.Combine(_absoluteRoot, _root, newPath));
 			Directory.Move(oldPath, newAbsolutePath);
@@ -178,12 +192,15 @@ namespace NortaRo
 
 		public void DeleteFile (string path)
 		{
+			EnsurePathIsRelative(path);
 			var filePath = Path.Combine(_absoluteRoot, _root, path);
 			File.Delete(filePath);
 		}
 
 		public void RenameFile(string path, string newPath)
 		{
+			EnsurePathIsRelative(path);
+			EnsurePathIsRelative(newPath);
 			string oldPath = Path.Combine(_absoluteRoot, _root, path);
 			string newAbsolutePath = Path.GetFullPath(Path.Combine(_absoluteRoot, _root, newPath));
 			File.Move(oldPath, newAbsolutePath);
@@ -191,6 +208,7 @@ namespace NortaRo
 
 		public IStorageFile CreateFile (string path)
 		{
+			EnsurePathIsRelative(path);
 			var fullPath = Path.Combine(_absoluteRoot, _root, path);
 			if (File.Exists(fullPath))
 			{
@@ -276,7 +294,8 @@ namespace NortaRo
 
 			public void UploadFromStream(System.IO.Stream stream)
 			{
-				using (var blobStream = _blob.OpenWrite())
+				// FileMode.Create truncates, so shorter content leaves none of the old bytes.
+				using (var blobStream = _blob.Open(FileMode.Create, FileAccess.Write))
 				{
 					stream.CopyTo(blobStream);
 				}

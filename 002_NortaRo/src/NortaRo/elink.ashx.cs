@@ -220,13 +220,13 @@ namespace NortaRo
 
 					var to = ((EntityCollection)emd.Attributes["to"])[0];
 					EntityReference or = to.Contains("partyid") ? (EntityReference)to.Attributes["partyid"] : new EntityReference(RalvovelServices.GetRecipientType(recv, svc), new Guid(recv));
-					EntityReference ca = (EntityReference)emd.Attributes["regardingobjectid"];
+					EntityReference ca = emd.GetAttributeValue<EntityReference>("regardingobjectid");
 
 					attributes.Add("ownerid", emd.Attributes["ownerid"]);
 					attributes.Add("ralvovel_name", emd.Attributes["subject"]);
 					attributes.Add(String.Format("ralvovel_{0}id", or.LogicalName), or);
 					attributes.Add("ralvovel_email", emd.Id.ToString());
-					if (ca.LogicalName == "campaignactivity") attributes.Add("ralvovel_campaignactivityid", ca); 
+					if (ca != null && ca.LogicalName == "campaignactivity") attributes.Add("ralvovel_campaignactivityid", ca); 
 				}
 
 				// This doesn't happen with the preview mode for urls embedded in templates.
@@ -864,7 +864,8 @@ namespace NortaRo
 			{
 				string custstyle = Path.Combine(mapPath, "styles/template.xslt");
 				xslfilt = new XslCompiledTransform();
-				xslfilt.Load(new XmlTextReader(custstyle));
+				using (XmlTextReader reader = new XmlTextReader(custstyle))
+					xslfilt.Load(reader);
 
 				// Cache it
 				RalvovelServices.addCacheObject(cacheKey, xslfilt);
