@@ -111,6 +111,13 @@ namespace BackEnd.Tests
                 .GetProperty("MainExecutionThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service) != null;
         }
 
+        private void StopAndWait()
+        {
+            service.Stop();
+            for (int i = 0; i < 30 && Running(); i++)
+                Thread.Sleep(100);
+        }
+
         [Fact]
         public void RequestsPlainUrlsAndOneUrlPerViewOfAListedTypeUntilStopped()
         {
@@ -137,9 +144,7 @@ namespace BackEnd.Tests
             service.ContinueService();
             Assert.True(WaitForRequests(paused + 1).Length > paused);
 
-            service.Stop();
-            for (int i = 0; i < 30 && Running(); i++)
-                Thread.Sleep(100);
+            StopAndWait();
             Assert.False(Running());
             int stopped = Requests().Length;
             Thread.Sleep(1500);
@@ -150,21 +155,20 @@ namespace BackEnd.Tests
         public void WithAFailingCrmOrWithoutTheRouterFileThePlainUrlIsStillRequested()
         {
             string records = Path.Combine(Environment.GetEnvironmentVariable("CRM_DATA"), "Contoso.xml");
+            string settings = "<add key=\"timeout\" value=\"1\" /><add key=\"views\" value=\"LookupView\" />";
             File.WriteAllText(records, "<records>");
-            Start("<add key=\"timeout\" value=\"1\" /><add key=\"views\" value=\"LookupView\" />");
+            Start(settings);
             Assert.Equal(new[] { "/plain", "/plain" }, WaitForRequests(2).Take(2));
             lock (log.Entries)
                 Assert.Contains(log.Entries, entry => entry.StartsWith("Error"));
 
-            service.Stop();
-            for (int i = 0; i < 30 && Running(); i++)
-                Thread.Sleep(100);
+            StopAndWait();
             lock (log.Entries)
                 log.Entries.Clear();
             File.Copy(Path.Combine(Sample.Folder, "Contoso.xml"), records, true);
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Microsoft.Crm.Tools.EmailAgent.Configuration.bin"));
             int before = Requests().Length;
-            Start("<add key=\"timeout\" value=\"1\" /><add key=\"views\" value=\"LookupView\" />");
+            Start(settings);
             Assert.Equal(new[] { "/plain", "/plain" }, WaitForRequests(before + 2).Skip(before).Take(2));
             lock (log.Entries)
                 Assert.StartsWith("Error: Couldn't find: ", Assert.Single(log.Entries, entry => entry.StartsWith("Error")));
