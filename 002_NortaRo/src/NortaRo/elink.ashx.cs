@@ -95,18 +95,18 @@ namespace NortaRo
 
 		private static void parseQuerystring(string qstr, ref Dictionary<string, string> qParms)
 		{
-			string[] rv = qstr.Split('&');
+			string[] pairs = qstr.Split('&');
 
 			const char SEP = '=';
 			string[] nv = null;
 
 			if(qParms == null) qParms = new Dictionary<string, string>();
 
-			for(int i = 0; i < rv.Length; i++) 
+			for(int i = 0; i < pairs.Length; i++) 
 			{ 
-				if(!rv[i].Equals(string.Empty))
+				if(!pairs[i].Equals(string.Empty))
 				{
-					nv = rv[i].Split(SEP);
+					nv = pairs[i].Split(SEP);
 
 					if(nv.Length > 1 && !qParms.ContainsKey(nv[0]))
 					{
@@ -114,7 +114,7 @@ namespace NortaRo
 					}
 				}
 			} // for i
-		} // parseQuery
+		} // parseQuerystring
 
 
   private static void updateLastRead(ref Entity emd, IOrganizationService svc)
@@ -139,7 +139,7 @@ namespace NortaRo
        
    svc.Update(emd);
    
-   EntityCollection cmp = svc.RetrieveMultiple(new FetchExpression(
+   EntityCollection readEmails = svc.RetrieveMultiple(new FetchExpression(
          String.Format(@"<fetch mapping=""logical"" distinct=""true"" version=""1.0"" no-lock=""true"">
                             <entity name=""email"">
                               <attribute name=""ralvovel_lastread"" />
@@ -160,13 +160,13 @@ namespace NortaRo
                             </entity>
                           </fetch>",emd.Id.ToString())));
      
-   if (cmp.Entities.Count > 0) {
-     Entity benty = new Entity("ralvovel_bulkemail");
-     benty.Id = (Guid)((cmp.Entities[0]["be.ralvovel_bulkemailid"]) as AliasedValue).Value;
-     benty["ralvovel_lastread"] = cmp.Entities[0]["ralvovel_lastread"];
-     benty["ralvovel_readcount"] = cmp.Entities.Count;
+   if (readEmails.Entities.Count > 0) {
+     Entity bulkEmail = new Entity("ralvovel_bulkemail");
+     bulkEmail.Id = (Guid)((readEmails.Entities[0]["be.ralvovel_bulkemailid"]) as AliasedValue).Value;
+     bulkEmail["ralvovel_lastread"] = readEmails.Entities[0]["ralvovel_lastread"];
+     bulkEmail["ralvovel_readcount"] = readEmails.Entities.Count;
      
-     svc.Update(benty);
+     svc.Update(bulkEmail);
    }
 
   }
@@ -216,17 +216,17 @@ namespace NortaRo
 				// Updates/process
 				if (qParms.ContainsKey("r"))
 				{
-					var recv = qParms["r"];
+					var recvid = qParms["r"];
 
 					var to = ((EntityCollection)emd.Attributes["to"])[0];
-					EntityReference or = to.Contains("partyid") ? (EntityReference)to.Attributes["partyid"] : new EntityReference(RalvovelServices.GetRecipientType(recv, svc), new Guid(recv));
-					EntityReference ca = emd.GetAttributeValue<EntityReference>("regardingobjectid");
+					EntityReference recipient = to.Contains("partyid") ? (EntityReference)to.Attributes["partyid"] : new EntityReference(RalvovelServices.GetRecipientType(recvid, svc), new Guid(recvid));
+					EntityReference regarding = emd.GetAttributeValue<EntityReference>("regardingobjectid");
 
 					attributes.Add("ownerid", emd.Attributes["ownerid"]);
 					attributes.Add("ralvovel_name", emd.Attributes["subject"]);
-					attributes.Add(String.Format("ralvovel_{0}id", or.LogicalName), or);
+					attributes.Add(String.Format("ralvovel_{0}id", recipient.LogicalName), recipient);
 					attributes.Add("ralvovel_email", emd.Id.ToString());
-					if (ca != null && ca.LogicalName == "campaignactivity") attributes.Add("ralvovel_campaignactivityid", ca); 
+					if (regarding != null && regarding.LogicalName == "campaignactivity") attributes.Add("ralvovel_campaignactivityid", regarding); 
 				}
 
 				// This doesn't happen with the preview mode for urls embedded in templates.
@@ -293,7 +293,7 @@ namespace NortaRo
 					}
 					// We only track email click and bulk emails.
 					// Kludge: scan for bulk email relating to this email id. :-((
-					var cmp = svc.RetrieveMultiple(new FetchExpression(
+					var bulkEmails = svc.RetrieveMultiple(new FetchExpression(
           String.Format(@"<fetch mapping=""logical"" version = ""1.0"" no-lock=""true"">
                             <entity name=""ralvovel_bulkemail"">
                               <attribute name = ""ralvovel_bulkemailid"" />
@@ -307,29 +307,28 @@ namespace NortaRo
                             </entity>
                           </fetch>",emd.Id)));
           
-					if(cmp.Entities.Count > 0) {
-						bulk = cmp.Entities[0].Id;
+					if(bulkEmails.Entities.Count > 0) {
+						bulk = bulkEmails.Entities[0].Id;
 						attributes.Add("ralvovel_bulkemailid", new EntityReference("ralvovel_bulkemail", bulk));
 					}
 				}
 
 				ent.Attributes = attributes;
 
-				var gid = svc.Create(ent);
-				ent.Id = gid;
+				ent.Id = svc.Create(ent);
 
-       bool juptd = false;
+       bool clickUpdated = false;
        if (bulk != Guid.Empty) { 
-         Entity jb = new Entity("ralvovel_workflowjob");
-         jb["ralvovel_jobtype"] = new OptionSetValue(6);
-         Guid jid = svc.Create(jb);  
-         Entity cn = new Entity("connection");
-         cn["record1id"] = new EntityReference("ralvovel_workflowjob", jid);
-         cn["record2id"] = new EntityReference("ralvovel_bulkemail", bulk);
-         svc.Create(cn);
-         jb["ralvovel_connected"] = true;
-         jb.Id = jid;
-         svc.Update(jb);
+         Entity job = new Entity("ralvovel_workflowjob");
+         job["ralvovel_jobtype"] = new OptionSetValue(6);
+         Guid jobId = svc.Create(job);  
+         Entity connection = new Entity("connection");
+         connection["record1id"] = new EntityReference("ralvovel_workflowjob", jobId);
+         connection["record2id"] = new EntityReference("ralvovel_bulkemail", bulk);
+         svc.Create(connection);
+         job["ralvovel_connected"] = true;
+         job.Id = jobId;
+         svc.Update(job);
        }
 
 				// update the useragent, if one is specified 
@@ -360,13 +359,13 @@ namespace NortaRo
 						if (!String.IsNullOrWhiteSpace(csv))
 						{
 							ent["ralvovel_recipientclienttype"] = csv;
-							juptd = true;
+							clickUpdated = true;
 						}
 					}
 					catch { }
 				}
 
-				if(juptd) svc.Update(ent);
+				if(clickUpdated) svc.Update(ent);
 			}
 			else
 			{
@@ -375,7 +374,7 @@ namespace NortaRo
 				svc.Execute(who);
 
 			}
-		} // makeClick
+		} // makeEClick
 
 		private static string makeSubsForm(Dictionary<string, string> qParms, ref string reply, bool lastSubs, string hashid, string lang, IOrganizationService svc, 
   string encorg, string localizationsPath, string trackUrl)
@@ -384,16 +383,16 @@ namespace NortaRo
 			bool bUpdatable = false;
 			string id = null, name = null;
 			string recvid = qParms["r"];
-			StringBuilder spkLists = new StringBuilder();
+			StringBuilder listValues = new StringBuilder();
 
 			string ids = qParms["m"];
 			string[] idArr = ids.Split(',');
 
 			for(int i = 0; i < idArr.Length;i++)
-				spkLists.AppendFormat("<value>{0}</value>", System.Security.SecurityElement.Escape(idArr[i]));
+				listValues.AppendFormat("<value>{0}</value>", System.Security.SecurityElement.Escape(idArr[i]));
 
-			var nvc = new Microsoft.Crm.Sdk.Messages.ExecuteFetchRequest();
-						nvc.FetchXml = string.Format(@"<fetch mapping=""logical"" count=""50"" distinct=""true"">
+			var fetchRequest = new Microsoft.Crm.Sdk.Messages.ExecuteFetchRequest();
+						fetchRequest.FetchXml = string.Format(@"<fetch mapping=""logical"" count=""50"" distinct=""true"">
             <entity name=""list"">
               <attribute name=""listname"" />
               <attribute name=""listid"" />
@@ -408,9 +407,9 @@ namespace NortaRo
                 </filter>
               </link-entity>
             </entity>
-          </fetch>",spkLists.ToString(), System.Security.SecurityElement.Escape(recvid));
-      		var resp = (Microsoft.Crm.Sdk.Messages.ExecuteFetchResponse)svc.Execute(nvc);
-      		string repfc = resp.FetchXmlResult;
+          </fetch>",listValues.ToString(), System.Security.SecurityElement.Escape(recvid));
+      		var fetchResponse = (Microsoft.Crm.Sdk.Messages.ExecuteFetchResponse)svc.Execute(fetchRequest);
+      		string fetchResult = fetchResponse.FetchXmlResult;
 						
 			reply = string.Format("<input type=hidden name=\"{0}\" value=\"{1}\" />", HttpUtility.HtmlEncode(hashid), "hash");
 
@@ -422,12 +421,12 @@ namespace NortaRo
 
 				string xp = string.Format("//result[listid='{{{0}}}']", id);
 
-				var emd = RalvovelServices.getNode(repfc, xp);
-				if (emd != null)
+				var listRow = RalvovelServices.getNode(fetchResult, xp);
+				if (listRow != null)
 				{
-					contains = emd.InnerXml.Contains("entityid");
-					emd.MoveToChild("listname", string.Empty);
-					name = emd.Value;
+					contains = listRow.InnerXml.Contains("entityid");
+					listRow.MoveToChild("listname", string.Empty);
+					name = listRow.Value;
 
 					reply += string.Format(@"<div><input type=hidden name='{1}' value={3} /><input type=checkbox {0} name='{1}' title='{2}'><span title='{2}'>{2}</span></div>",
 					(contains ? " checked " : string.Empty), HttpUtility.HtmlEncode(id), HttpUtility.HtmlEncode(name), contains);
@@ -547,9 +546,9 @@ namespace NortaRo
 				var list = svc.Retrieve("list", listId, new ColumnSet("createdfromcode"));
 				switch (((OptionSetValue)list["createdfromcode"]).Value)
 				{
-					case 1: listType = "account"; break;
-					case 2: listType = "contact"; break;
-					case 4: listType = "lead"; break;
+					case (int)RecipientType.Account: listType = "account"; break;
+					case (int)RecipientType.Contact: listType = "contact"; break;
+					case (int)RecipientType.Lead: listType = "lead"; break;
 				}
 
 				// cache it
@@ -561,7 +560,7 @@ namespace NortaRo
 
 		private static string updateProfile(Dictionary<string, string> qParms, ref string reply, string lang, IOrganizationService svc, string encorg, string localizationsPath, string trackUrl, ref bool unsubscribe)
 		{
-			Entity parentLead = new Entity();
+			Entity recipient = new Entity();
 			Entity parentParty = new Entity();
 
 			string recType = string.Empty;
@@ -584,8 +583,8 @@ namespace NortaRo
 				allowdup = cfg["usedupdetection"] == "true";
 			}
 
-		  var fetchRequest1 = new Microsoft.Crm.Sdk.Messages.ExecuteFetchRequest();
-		      fetchRequest1.FetchXml = string.Format(@"<fetch mapping=""logical"" count=""50"" version=""1.0"">
+		  var fetchRequest = new Microsoft.Crm.Sdk.Messages.ExecuteFetchRequest();
+		      fetchRequest.FetchXml = string.Format(@"<fetch mapping=""logical"" count=""50"" version=""1.0"">
           <entity name=""activityparty"">
             <attribute name=""partyid"" />
             <filter>
@@ -604,24 +603,24 @@ namespace NortaRo
             </link-entity>
           </entity>
         </fetch>", System.Security.SecurityElement.Escape(qParms["e"]));
-      var response1 = (Microsoft.Crm.Sdk.Messages.ExecuteFetchResponse)svc.Execute(fetchRequest1);
-      string result1 = response1.FetchXmlResult;
+      var fetchResponse = (Microsoft.Crm.Sdk.Messages.ExecuteFetchResponse)svc.Execute(fetchRequest);
+      string fetchResult = fetchResponse.FetchXmlResult;
 			
 		 // get back some attributes
-    var emn = RalvovelServices.getNode(result1, "//partyid");
-    if (emn != null)
+    var node = RalvovelServices.getNode(fetchResult, "//partyid");
+    if (node != null)
     {
-      recvType = int.Parse(emn.GetAttribute("type", string.Empty));
+      recvType = int.Parse(node.GetAttribute("type", string.Empty));
       recType = recvType == (int)RecipientType.Contact ? "contact" : recvType == (int)RecipientType.Account ? "account" : "lead";
-      emn = RalvovelServices.getNode(result1, "//c.parentcustomerid | //a.primarycontactid");
-      if(emn != null)
+      node = RalvovelServices.getNode(fetchResult, "//c.parentcustomerid | //a.primarycontactid");
+      if(node != null)
       {
-        switch (emn.Name)
+        switch (node.Name)
         {
           case "c.parentcustomerid": parTypeName = "account"; break;
           case "a.primarycontactid": parTypeName = "contact"; break;
         }
-        parentId = new Guid(emn.Value);
+        parentId = new Guid(node.Value);
       }
     }
     else
@@ -635,7 +634,7 @@ namespace NortaRo
 			for (int i = 0; i < 2; i++)
 			{
 				string tn = i == 0 ? recType : parTypeName;
-				Entity ent = i == 0 ? parentLead : parentParty; 
+				Entity ent = i == 0 ? recipient : parentParty; 
 				if (tn.Length > 0)
 				{
 					if(qk.StartsWith(tn + ':'))
@@ -679,12 +678,12 @@ namespace NortaRo
 		if (edited)
 		{
 			msg = "MsgProfileUpdated";
-			parentLead.LogicalName = recType;
-			parentLead.Id = new Guid(qParms["r"]);
+			recipient.LogicalName = recType;
+			recipient.Id = new Guid(qParms["r"]);
 
 			var luReq = new UpdateRequest();
 			luReq.Parameters["SuppressDuplicateDetection"] = !allowdup;
-			luReq.Target = parentLead;
+			luReq.Target = recipient;
  
 			try { svc.Execute(luReq); }
 			catch { msg = "MsgProfileUpdateFailed"; }
@@ -745,7 +744,7 @@ namespace NortaRo
 		{
 			string tmplId = null;
 			string recvid = qParms["r"];
-			string label1 = null, tmpl = string.Empty, name = string.Empty, suffix = string.Empty;
+			string labelText = null, tmpl = string.Empty, name = string.Empty, suffix = string.Empty;
 			
 			if(qParms.ContainsKey("p")) {
 				tmplId = qParms["p"];
@@ -786,9 +785,9 @@ namespace NortaRo
 	
 			if (!String.IsNullOrEmpty(label))
 			{
-				label1 = RalvovelServices.getLabel(label, lang, localizationsPath, RalvovelServices.GetUserLogonCredentials(NetCreds));
+				labelText = RalvovelServices.getLabel(label, lang, localizationsPath, RalvovelServices.GetUserLogonCredentials(NetCreds));
 
-				reply = reply.Contains("{0}") ? reply.Replace("{0}", label1) : reply + label1;
+				reply = reply.Contains("{0}") ? reply.Replace("{0}", labelText) : reply + labelText;
 			}
 
 			if (!String.IsNullOrEmpty(tmpl))
@@ -799,20 +798,20 @@ namespace NortaRo
 
 		private static TemplateInfo getTemplateBody(string tmplId, IOrganizationService svc)
 		{
-			string cacheKey = String.Format("{0}template_{1}", "ralvovel_", tmplId);
+			string cacheKey = String.Format("ralvovel_template_{0}", tmplId);
 			TemplateInfo ti = (TemplateInfo)HttpRuntime.Cache[cacheKey];
 
-			Entity tmplate = svc.Retrieve("template", new Guid(tmplId), new ColumnSet(C.columnsTemplate));
+			Entity template = svc.Retrieve("template", new Guid(tmplId), new ColumnSet(C.columnsTemplate));
 
 			ti = new TemplateInfo();
-			ti.TemplateLCID = tmplate.Attributes["languagecode"].ToString();
-			ti.TemplateName = tmplate.Attributes["title"].ToString();
+			ti.TemplateLCID = template.Attributes["languagecode"].ToString();
+			ti.TemplateName = template.Attributes["title"].ToString();
 
-			string title = xsubjPattern.Replace(tmplate.Attributes["subjectpresentationxml"].ToString(), "$1");
+			string title = xsubjPattern.Replace(template.Attributes["subjectpresentationxml"].ToString(), "$1");
 
 			string styles = string.Empty;
 
-			string body = tmplate.Attributes["presentationxml"].ToString(); 
+			string body = template.Attributes["presentationxml"].ToString(); 
 
 			// do the xslt translation
 			XmlReaderSettings readerSettings = new XmlReaderSettings();
