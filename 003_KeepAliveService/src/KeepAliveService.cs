@@ -142,10 +142,9 @@ namespace KeepAliveService
             // assembly.
             get
             {
-                string filePath = Path.Combine(
+                return Path.Combine(
                     Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
                     cConfigSettingsFileName);
-                return filePath;
             }
         }
 
@@ -386,9 +385,8 @@ namespace KeepAliveService
         /// <returns></returns>
         private FileInfo GetConfigurationFileInfo()
         {
-            FileInfo info = new FileInfo(
+            return new FileInfo(
                 Assembly.GetExecutingAssembly().Location + ".txt");
-            return info;
         }
 
         /// <summary>
@@ -533,9 +531,9 @@ namespace KeepAliveService
                 foreach (Deployment deployment in this.config.Deployments)
                 {
                     // A placeholder URL must still parse as an absolute URI.
-                    Uri url2 = new Uri(currentUrl);
+                    Uri uri = new Uri(currentUrl);
                     if (deployment.CrmServerUri.GetLeftPart(UriPartial.Authority) ==
-                        url2.GetLeftPart(UriPartial.Authority))
+                        uri.GetLeftPart(UriPartial.Authority))
                     {
                         //found it
                         crmService = Deployment.GetCrmService(deployment);
@@ -557,8 +555,7 @@ namespace KeepAliveService
 
                             // The numeric querytype is cast straight to QueryTypes, so only the
                             // number matters, not the name.
-                            int queryTypeInt = (int)entity["querytype"];
-                            QueryTypes queryType = (QueryTypes)queryTypeInt;
+                            QueryTypes queryType = (QueryTypes)(int)entity["querytype"];
 
                             // One URL is queued per view whose type is listed in "views". For
                             // example, 40 such views give 40 requests per pass.
