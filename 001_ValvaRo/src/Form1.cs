@@ -468,7 +468,7 @@ namespace ValvaRo
                     })[0];
 
                     ItemOrganization itemOrg = new ItemOrganization(
-                        ((object)org["name"]).ToString(),
+                        org["name"].ToString(),
                         organizationId,
                         deployment.Id);
 

@@ -32,9 +32,7 @@ namespace NortaRo
 				{
 					IOrganizationService orgProxyOrganization = null;
 
-					string serverUrl = ConfigHelper.Get("ServerUrl");
 					string orgName = ConfigHelper.Get("OrgName");
-					string netWorkCredential = ConfigHelper.Get("NetworkCredential");
 
 					orgProxyOrganization = RalvovelServices.GetIOrganizationService(orgName);
 
