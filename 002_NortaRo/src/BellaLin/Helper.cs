@@ -323,10 +323,7 @@ namespace BellaLin
 			{
 				// Yields 66 values: - . 0-9 A-Z _ a-z ~.
 				yield return 0x2d;
-				for (int i = 0x2e; i <= 0x2e; i++)
-				{
-					yield return i;
-				}
+				yield return 0x2e;
 				for (int i = 0x30; i <= 0x39; i++)
 				{
 					yield return i;
@@ -335,10 +332,7 @@ namespace BellaLin
 				{
 					yield return i;
 				}
-				for (int i = 0x5f; i <= 0x5f; i++)
-				{
-					yield return i;
-				}
+				yield return 0x5f;
 				for (int i = 0x61; i <= 0x7a; i++)
 				{
 					yield return i;
